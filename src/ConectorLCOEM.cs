@@ -28,7 +28,7 @@ namespace ExportadorPlanContable
             return lcOEM.InvokeMember("InicializaOEM", System.Reflection.BindingFlags.InvokeMethod, null, instancia, lcOEM_config);
         }
 
-        public Object ejecuta(Object[] accion)
+        public Object ejecuta(params Object[] accion)
         {
             return lcOEM.InvokeMember("EjecutaOEM", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Instance, null, instancia, accion);
         }
