@@ -72,5 +72,15 @@ namespace ExportadorPlanContable.Properties
                 return ((string)(this["has_oem"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://invoicer.api.alvilia.example/v1.0/")]
+        public string api_endpoint
+        {
+            get
+            {
+                return ((string)(this["api_endpoint"]));
+            }
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace ExportadorPlanContable
         private static string pass = string.Empty;
         private static string api_key = string.Empty;
         private static bool m_has_lcOEM = false;
-        private static readonly string invoicerApiEndpoint = "https://invoicer.api.alvilia.example/v1.0/";
+        private static readonly string invoicerApiEndpoint = Properties.Settings.Default.api_endpoint;
         private static TraceSource ts = new TraceSource("alviliaTraceSource");
         private static string connectionString = string.Empty;
         private static readonly short codigoIvaIsp = 2;
