@@ -17,9 +17,9 @@ namespace ExportadorPlanContable.Tests
             };
             foreach (var (args, aviso) in casos)
             {
-                string registro = Entorno.DirectorioTemporal();
-                Entorno.Ejecuta(dir, registro, args);
-                string eventos = Entorno.Eventos(registro);
+                string casa = Entorno.DirectorioTemporal();
+                Entorno.Ejecuta(dir, casa, args);
+                string eventos = Entorno.Eventos(casa);
                 Assert.Contains("EntryType: 2", eventos);
                 Assert.Contains(aviso, eventos);
             }
@@ -29,9 +29,9 @@ namespace ExportadorPlanContable.Tests
         public void ImportarFacturasSinModuloOemSeRechaza()
         {
             string dir = Entorno.CopiaPrograma();
-            string registro = Entorno.DirectorioTemporal();
-            Entorno.Ejecuta(dir, registro, "import", "facturas");
-            string eventos = Entorno.Eventos(registro);
+            string casa = Entorno.DirectorioTemporal();
+            Entorno.Ejecuta(dir, casa, "import", "facturas");
+            string eventos = Entorno.Eventos(casa);
             Assert.Contains("EntryType: 1", eventos);
             Assert.Contains("No dispone del módulo Enlace Alvilia Facturador", eventos);
         }

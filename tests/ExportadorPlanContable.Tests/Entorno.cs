@@ -1,14 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
+using System.Xml.Linq;
 
 namespace ExportadorPlanContable.Tests
 {
-    // Lo que comparten las pruebas: dónde está lo compilado, copias del programa y procesos.
+    // Lo que comparten las pruebas: dónde está lo compilado, copias del programa, procesos y sustitutos.
+    // Cada prueba usa un directorio "casa": su registro de eventos de Mono en casa/eventos y sus datos
+    // de aplicación (XDG_DATA_HOME, donde el sustituto del Programador de tareas deja las tareas) en casa.
     static class Entorno
     {
         public static readonly string Raiz = BuscaRaiz();
@@ -18,6 +22,8 @@ namespace ExportadorPlanContable.Tests
         public const string Configuracion = "Release";
 #endif
         public static readonly string Programa = Path.Combine(Raiz, "src", "bin", Configuracion, "net48");
+        public const string Usuario = "logic";
+        public const string Clave = "secreto";
 
         static string BuscaRaiz()
         {
@@ -52,13 +58,25 @@ namespace ExportadorPlanContable.Tests
             return Path.Combine(dir, "ExportadorPlanContable.exe.config");
         }
 
-        // Ejecuta el programa con mono y el registro de eventos de fichero de Mono; devuelve la salida.
-        public static string Ejecuta(string dir, string registro, params string[] args)
+        public static Dictionary<string, string> Ajustes(string dir)
         {
-            return Proceso("mono", registro, new[] { Path.Combine(dir, "ExportadorPlanContable.exe") }.Concat(args).ToArray());
+            return XDocument.Load(Config(dir)).Descendants("setting").ToDictionary(s => s.Attribute("name").Value, s => s.Element("value").Value);
         }
 
-        public static string Proceso(string programa, string registro, params string[] args)
+        // Ejecuta el programa con mono; devuelve su salida.
+        public static string Ejecuta(string dir, string casa, params string[] args)
+        {
+            return Proceso("mono", casa, new[] { Path.Combine(dir, "ExportadorPlanContable.exe") }.Concat(args).ToArray());
+        }
+
+        // Instala (o con /u desinstala) el programa de dir con el sustituto del anfitrión del instalador.
+        public static string Instala(string dir, string casa, params string[] parametros)
+        {
+            string instalador = Path.Combine(Raiz, "stubs", "Instalador", "bin", Configuracion, "net48", "Instalador.exe");
+            return Proceso("mono", casa, new[] { instalador, Path.Combine(dir, "ExportadorPlanContable.exe") }.Concat(parametros).ToArray());
+        }
+
+        public static string Proceso(string programa, string casa, params string[] args)
         {
             var info = new ProcessStartInfo(programa, string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
@@ -66,19 +84,25 @@ namespace ExportadorPlanContable.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + registro;
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(casa, "eventos");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = casa;
             using (Process proceso = Process.Start(info))
             {
                 var error = proceso.StandardError.ReadToEndAsync();
                 string salida = proceso.StandardOutput.ReadToEnd();
-                Assert(proceso.WaitForExit(120000), programa + " no terminó");
+                if (!proceso.WaitForExit(120000))
+                {
+                    proceso.Kill();
+                    throw new TimeoutException(programa + " no terminó");
+                }
                 return salida + error.Result;
             }
         }
 
-        // Texto de todas las entradas del registro de eventos escritas en ese directorio.
-        public static string Eventos(string registro)
+        // Texto de todas las entradas del registro de eventos escritas en casa.
+        public static string Eventos(string casa)
         {
+            string registro = Path.Combine(casa, "eventos");
             if (!Directory.Exists(registro))
             {
                 return string.Empty;
@@ -86,12 +110,65 @@ namespace ExportadorPlanContable.Tests
             return string.Join("\n", Directory.GetFiles(registro, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
         }
 
-        static void Assert(bool condicion, string mensaje)
+        public static List<object[]> Filas(int puerto, string sql)
         {
-            if (!condicion)
+            var filas = new List<object[]>();
+            using (var conexion = new SqlConnection($"Server=127.0.0.1,{puerto};Database=SAGE;User Id={Usuario};Password={Clave};"))
             {
-                throw new TimeoutException(mensaje);
+                conexion.Open();
+                using (SqlDataReader lector = new SqlCommand(sql, conexion).ExecuteReader())
+                {
+                    while (lector.Read())
+                    {
+                        object[] fila = new object[lector.FieldCount];
+                        lector.GetValues(fila);
+                        filas.Add(fila);
+                    }
+                }
             }
+            return filas;
+        }
+    }
+
+    // Un sustituto de stubs/ (net10.0) en marcha en un puerto libre de 127.0.0.1.
+    sealed class Sustituto : IDisposable
+    {
+        readonly Process proceso;
+
+        public int Puerto { get; }
+
+        Sustituto(string nombre, params string[] args)
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            Puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            string dll = Path.Combine(Entorno.Raiz, "stubs", nombre, "bin", Entorno.Configuracion, "net10.0", nombre + ".dll");
+            var info = new ProcessStartInfo("dotnet", string.Join(" ", new[] { dll, Puerto.ToString() }.Concat(args).Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            proceso = Process.Start(info);
+            // La primera línea dice que ya escucha.
+            proceso.StandardOutput.ReadLine();
+        }
+
+        public static Sustituto SqlServer(string baseDatos)
+        {
+            return new Sustituto("SqlServer", baseDatos, Entorno.Usuario, Entorno.Clave);
+        }
+
+        public static Sustituto Invoicer(string claveApi, string datos)
+        {
+            return new Sustituto("Invoicer", claveApi, datos);
+        }
+
+        public void Dispose()
+        {
+            proceso.Kill();
+            proceso.WaitForExit();
+            proceso.Dispose();
         }
     }
 }
