@@ -11,7 +11,7 @@ namespace ExportadorPlanContable
 
         public ConectorLCOEM()
         {
-            lcOEM = Type.GetTypeFromProgID("LogicControlOEM.OEM_EjecutaOEM");
+            lcOEM = Type.GetType("LogicControlOEM.OEM_EjecutaOEM, LogicControlOEM") ?? Type.GetTypeFromProgID("LogicControlOEM.OEM_EjecutaOEM");
             instancia = Activator.CreateInstance(lcOEM);
 
         }
@@ -30,12 +30,12 @@ namespace ExportadorPlanContable
 
         public Object ejecuta(params Object[] accion)
         {
-            return lcOEM.InvokeMember("EjecutaOEM", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Instance, null, instancia, accion);
+            return lcOEM.InvokeMember("EjecutaOEM", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, instancia, accion);
         }
 
         public void close()
         {
-            if (instancia != null)
+            if (instancia != null && System.Runtime.InteropServices.Marshal.IsComObject(instancia))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(instancia);
             }
