@@ -39,9 +39,10 @@ sed -i "/name=\"api_endpoint\"/,/<\/setting>/ s|<value>.*</value>|<value>http://
 
 echo
 echo "Registro de eventos:"
-ls "$trabajo/eventos/Alvilia facturador" | grep "\.log$" | sort -n | while read -r entrada; do
-    cat "$trabajo/eventos/Alvilia facturador/$entrada"
+registro="$trabajo/eventos/Alvilia facturador"
+for entrada in $(ls "$registro" | grep '\.log$' | sort -n || true); do
+    cat "$registro/$entrada"
     echo
 done
 echo
-echo "Datos de esta ejecución en $trabajo (sage.db, alvilia.json, programa/)"
+echo "Datos de esta ejecución en $trabajo (sage.db, alvilia.json, programa/ con su .exe.config)"

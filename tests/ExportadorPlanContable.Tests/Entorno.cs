@@ -110,6 +110,15 @@ namespace ExportadorPlanContable.Tests
             return string.Join("\n", Directory.GetFiles(registro, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
         }
 
+        public static int PuertoLibre()
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            return puerto;
+        }
+
         public static List<object[]> Filas(int puerto, string sql)
         {
             var filas = new List<object[]>();
@@ -139,10 +148,7 @@ namespace ExportadorPlanContable.Tests
 
         Sustituto(string nombre, params string[] args)
         {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            Puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
+            Puerto = Entorno.PuertoLibre();
             string dll = Path.Combine(Entorno.Raiz, "stubs", nombre, "bin", Entorno.Configuracion, "net10.0", nombre + ".dll");
             var info = new ProcessStartInfo("dotnet", string.Join(" ", new[] { dll, Puerto.ToString() }.Concat(args).Select(a => "\"" + a + "\"")))
             {
