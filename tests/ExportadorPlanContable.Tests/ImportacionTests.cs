@@ -157,5 +157,28 @@ namespace ExportadorPlanContable.Tests
                 Assert.Equal("2", Estado(datos, "f-2"));
             }
         }
+
+        [Fact]
+        public void ConClaveDeApiErroneaNoTraspasaNada()
+        {
+            string api = @"{ ""clients"": [ { ""_id"": ""c-1"", ""CodigoEmpresa"": 1, ""ClienteProveedor"": ""Lucía Fernández Gómez"", ""CifDni"": ""12345678Z"",
+                ""Email1"": ""lucia@example.com"", " + Direccion + @" } ], ""invoices"": [ " +
+                Factura("f-1", 1, "B12345678", "03-15", 121m, 100m, Linea("Consultoría", 100, 21, "1")) + " ] }";
+
+            using (var importacion = new Importacion(api))
+            {
+                Importacion.Ajusta(importacion.Programa, "api_key", "otra-clave");
+
+                importacion.Ejecuta();
+
+                string eventos = Entorno.Eventos(importacion.Casa);
+                Assert.Contains("La consulta no ha devuelto clientes pendientes de traspasar", eventos);
+                Assert.Contains("La consulta no ha devuelto facturas pendientes de traspasar", eventos);
+                Assert.Empty(importacion.Filas("SELECT 1 FROM TmpIME_ClientesProveedores UNION ALL SELECT 1 FROM TmpIME_MovConta"));
+                XElement datos = Json(importacion.DatosApi);
+                Assert.Single(datos.Element("clients").Elements());
+                Assert.Equal("2", Estado(datos, "f-1"));
+            }
+        }
     }
 }
