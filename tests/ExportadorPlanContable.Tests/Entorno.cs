@@ -172,8 +172,11 @@ namespace ExportadorPlanContable.Tests
 
         public void Dispose()
         {
-            proceso.Kill();
-            proceso.WaitForExit();
+            if (!proceso.HasExited)
+            {
+                proceso.Kill();
+                proceso.WaitForExit();
+            }
             proceso.Dispose();
         }
     }
