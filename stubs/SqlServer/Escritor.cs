@@ -1,4 +1,4 @@
-// Escribe los tokens TDS de una respuesta.
+// Sustituto de SQL Server: escribe los tokens TDS de una respuesta.
 using System.IO;
 using System.Text;
 
@@ -27,8 +27,6 @@ namespace SqlServerStub
         public void UShort(ushort v) => w.Write(v);
 
         public void Int(int v) => w.Write(v);
-
-        public void Long(long v) => w.Write(v);
 
         public void BVarchar(string s)
         {

@@ -1,4 +1,4 @@
-// Escribe un resultado SQLite como COLMETADATA y ROW, con los tipos de SQL Server que declara el esquema.
+// Sustituto de SQL Server: escribe un resultado SQLite como COLMETADATA y ROW, con los tipos de SQL Server que declara el esquema.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Una conexión TDS del sustituto de SQL Server: PRELOGIN, LOGIN7, lotes SQL, RPC sp_executesql
+// Sustituto de SQL Server: una conexión TDS, PRELOGIN, LOGIN7, lotes SQL, RPC sp_executesql
 // y peticiones del gestor de transacciones, ejecutados sobre SQLite.
 using System;
 using System.Collections.Generic;

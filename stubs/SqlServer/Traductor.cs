@@ -1,4 +1,4 @@
-// Traduce a SQLite lo que las sentencias del programa usan de T-SQL y SQLite no tiene.
+// Sustituto de SQL Server: traduce a SQLite lo que las sentencias del programa usan de T-SQL y SQLite no tiene.
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
