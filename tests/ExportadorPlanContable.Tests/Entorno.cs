@@ -76,6 +76,15 @@ namespace ExportadorPlanContable.Tests
             return Proceso("mono", casa, new[] { instalador, Path.Combine(dir, "ExportadorPlanContable.exe") }.Concat(parametros).ToArray());
         }
 
+        public static string[] ParametrosInstalacion(string destino, int puertoSql, string claveApi, string hasOem)
+        {
+            return new[]
+            {
+                "/TARGETDIR=" + destino + "//", "/INPUT_SERVER=127.0.0.1," + puertoSql, "/INPUT_DATABASE=SAGE",
+                "/INPUT_USERDB=" + Usuario, "/INPUT_PASSDB=" + Clave, "/INPUT_CLAVE_API=" + claveApi, "/HAS_OEM=" + hasOem
+            };
+        }
+
         public static string Proceso(string programa, string casa, params string[] args)
         {
             var info = new ProcessStartInfo(programa, string.Join(" ", args.Select(a => "\"" + a + "\"")))

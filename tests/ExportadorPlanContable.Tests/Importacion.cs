@@ -27,8 +27,7 @@ namespace ExportadorPlanContable.Tests
             {
                 Entorno.Filas(Sql.Puerto, sageSql);
             }
-            Entorno.Instala(Programa, Casa, "/TARGETDIR=" + Programa + "//", "/INPUT_SERVER=127.0.0.1," + Sql.Puerto, "/INPUT_DATABASE=SAGE",
-                "/INPUT_USERDB=" + Entorno.Usuario, "/INPUT_PASSDB=" + Entorno.Clave, "/INPUT_CLAVE_API=" + ClaveApi, "/HAS_OEM=true");
+            Entorno.Instala(Programa, Casa, Entorno.ParametrosInstalacion(Programa, Sql.Puerto, ClaveApi, "true"));
             Ajusta(Programa, "api_endpoint", "http://127.0.0.1:" + Api.Puerto + "/v1.0/");
         }
 

@@ -10,15 +10,6 @@ namespace ExportadorPlanContable.Tests
     {
         const string Tarea = "Alvilia facturador - importador de facturas.task";
 
-        static string[] Parametros(string destino, int puerto, string hasOem)
-        {
-            return new[]
-            {
-                "/TARGETDIR=" + destino + "//", "/INPUT_SERVER=127.0.0.1," + puerto, "/INPUT_DATABASE=SAGE",
-                "/INPUT_USERDB=" + Entorno.Usuario, "/INPUT_PASSDB=" + Entorno.Clave, "/INPUT_CLAVE_API=clave-api", "/HAS_OEM=" + hasOem
-            };
-        }
-
         static string[] Columna(int puerto, string sql)
         {
             return Entorno.Filas(puerto, sql).Select(f => (string)f[0]).ToArray();
@@ -34,7 +25,7 @@ namespace ExportadorPlanContable.Tests
                 string temporal = Path.Combine(destino, "x.tmp");
                 File.WriteAllText(temporal, "");
 
-                Entorno.Instala(destino, casa, Parametros(destino, sql.Puerto, "true"));
+                Entorno.Instala(destino, casa, Entorno.ParametrosInstalacion(destino, sql.Puerto, "clave-api", "true"));
 
                 var ajustes = Entorno.Ajustes(destino);
                 Assert.Equal("127.0.0.1," + sql.Puerto, ajustes["server"]);
@@ -52,7 +43,7 @@ namespace ExportadorPlanContable.Tests
                 Assert.Contains("Arguments=import facturas", lineas);
 
                 // Una segunda instalación no repite las variables de Sage.
-                Entorno.Instala(destino, casa, Parametros(destino, sql.Puerto, "true"));
+                Entorno.Instala(destino, casa, Entorno.ParametrosInstalacion(destino, sql.Puerto, "clave-api", "true"));
                 string[] variables = { "ApliBatchId", "ApliBatchRunId" };
                 Assert.Equal(variables, Columna(sql.Puerto, "SELECT sysId FROM lsysCampos ORDER BY sysId"));
                 Assert.Equal(variables, Columna(sql.Puerto, "SELECT sysNombre FROM lsysVarApli ORDER BY sysNombre"));
@@ -74,7 +65,7 @@ namespace ExportadorPlanContable.Tests
             {
                 string destino = Entorno.CopiaPrograma();
 
-                Entorno.Instala(destino, casa, Parametros(destino, sql.Puerto, "false"));
+                Entorno.Instala(destino, casa, Entorno.ParametrosInstalacion(destino, sql.Puerto, "clave-api", "false"));
 
                 var ajustes = Entorno.Ajustes(destino);
                 Assert.Equal("127.0.0.1," + sql.Puerto, ajustes["server"]);
