@@ -9,9 +9,6 @@ namespace SqlServerStub
 {
     static class Resultado
     {
-        static readonly Encoding Ansi = Encoding.GetEncoding(1252);
-        static readonly byte[] Intercalacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-
         class Columna
         {
             public byte Tipo;
@@ -45,7 +42,7 @@ namespace SqlServerStub
                     case 0xA7:
                     case 0xE7:
                         r.UShort(8000);
-                        r.Bytes(Intercalacion);
+                        r.Bytes(Sesion.Intercalacion);
                         break;
                     case 0x6A:
                         r.Byte(17);
@@ -116,7 +113,7 @@ namespace SqlServerStub
                         r.UShort(0xFFFF);
                         return;
                     }
-                    byte[] texto = (c.Tipo == 0xA7 ? Ansi : Encoding.Unicode).GetBytes(Convert.ToString(valor, CultureInfo.InvariantCulture));
+                    byte[] texto = (c.Tipo == 0xA7 ? Sesion.Ansi : Encoding.Unicode).GetBytes(Convert.ToString(valor, CultureInfo.InvariantCulture));
                     r.UShort((ushort)texto.Length);
                     r.Bytes(texto);
                     return;

@@ -15,8 +15,8 @@ namespace SqlServerStub
         const byte TokenDone = 0xFD, TokenDoneProc = 0xFE, TokenDoneInProc = 0xFF;
         const ushort DoneMas = 0x01, DoneError = 0x02, DoneCuenta = 0x10, DoneAtencion = 0x20;
         // SQL_Latin1_General_CP1_CI_AS: los varchar van en la página de códigos 1252.
-        static readonly byte[] Intercalacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        static readonly Encoding Ansi = Encoding.GetEncoding(1252);
+        internal static readonly byte[] Intercalacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        internal static readonly Encoding Ansi = Encoding.GetEncoding(1252);
 
         readonly Stream red;
         readonly string cadena, usuario, clave;
@@ -170,9 +170,10 @@ namespace SqlServerStub
             r.Byte(0xAD);
             r.UShort((ushort)ack.Datos().Length);
             r.Bytes(ack.Datos());
-            r.EnvChangeTexto(4, (pedido == 0 ? tamanoPaquete : pedido).ToString(CultureInfo.InvariantCulture), tamanoPaquete.ToString(CultureInfo.InvariantCulture));
-            r.Done(TokenDone, 0, 0, 0);
+            int anterior = tamanoPaquete;
             tamanoPaquete = pedido == 0 ? tamanoPaquete : pedido;
+            r.EnvChangeTexto(4, tamanoPaquete.ToString(CultureInfo.InvariantCulture), anterior.ToString(CultureInfo.InvariantCulture));
+            r.Done(TokenDone, 0, 0, 0);
         }
 
         static string Campo(byte[] datos, int posicion)
