@@ -225,9 +225,6 @@ namespace ExportadorPlanContable
                                     }
                                 }
                             }
-
-                            input_user = "logic";
-                            input_pass = "<SAGE_DB_PASSWORD>";
                         }
                     }
                     catch (IOException)

@@ -65,10 +65,14 @@ namespace ExportadorPlanContable.Tests
             {
                 string destino = Entorno.CopiaPrograma();
 
-                Entorno.Instala(destino, casa, Entorno.ParametrosInstalacion(destino, sql.Puerto, "clave-api", "false"));
+                // Sin base de datos: los ajustes guardan el usuario y la contraseña dados.
+                Entorno.Instala(destino, casa, Entorno.ParametrosInstalacion(destino, sql.Puerto, "clave-api", "false")
+                    .Select(p => p == "/INPUT_DATABASE=SAGE" ? "/INPUT_DATABASE=" : p).ToArray());
 
                 var ajustes = Entorno.Ajustes(destino);
                 Assert.Equal("127.0.0.1," + sql.Puerto, ajustes["server"]);
+                Assert.Equal(Entorno.Usuario, ajustes["user"]);
+                Assert.Equal(Entorno.Clave, ajustes["pass"]);
                 Assert.Equal("false", ajustes["has_oem"]);
                 Assert.False(File.Exists(Path.Combine(casa, "TareasProgramadas", Tarea)));
                 Assert.Empty(Entorno.Filas(sql.Puerto, "SELECT sysId FROM lsysCampos"));
