@@ -54,12 +54,10 @@ namespace ExportadorPlanContable
             string hasOem = Context.Parameters["HAS_OEM"];
             try
             {
-                string sSQL = "";
                 string cServer = Context.Parameters["INPUT_SERVER"];
                 string cBBDD = Context.Parameters["INPUT_DATABASE"];
                 string cUser = Context.Parameters["INPUT_USERDB"];
                 string cPass = Context.Parameters["INPUT_PASSDB"];
-                string cAPIKey = Context.Parameters["INPUT_CLAVE_API"];
                 if (bool.Parse(hasOem))
                 {
                     var connectionBuilder = new SqlConnectionStringBuilder
@@ -77,7 +75,7 @@ namespace ExportadorPlanContable
                         {
                             try
                             {
-                                using (var oCmd = new SqlCommand(sSQL, oCon, transaction))
+                                using (var oCmd = new SqlCommand(string.Empty, oCon, transaction))
                                 {
                                     oCmd.CommandTimeout = 30;
                                     oCmd.CommandText = $@" BEGIN
@@ -148,7 +146,7 @@ namespace ExportadorPlanContable
             try
             {
                 cleanUnWantedFiles();
-                removeTaskCheckit();
+                removeTaskAlvilia();
                 removeApplicationEventLog();
             }
             catch (Exception installException)
@@ -162,9 +160,9 @@ namespace ExportadorPlanContable
 
         private void cleanUnWantedFiles()
         {
-            string flagtTargetDir = Context.Parameters["TARGETDIR"];
+            string targetDir = Context.Parameters["TARGETDIR"];
 
-            DirectoryInfo directorio = new DirectoryInfo(flagtTargetDir);
+            DirectoryInfo directorio = new DirectoryInfo(targetDir);
 
             foreach (FileInfo file in directorio.GetFiles("*.tmp"))
             {
@@ -264,10 +262,10 @@ namespace ExportadorPlanContable
 
             if (xnConfig != null)
             {
-                XmlNode xnMainSampleSettings = searchNodeInXml(xnConfig, "applicationSettings");
-                if (xnMainSampleSettings != null)
+                XmlNode xnApplicationSettings = searchNodeInXml(xnConfig, "applicationSettings");
+                if (xnApplicationSettings != null)
                 {
-                    XmlNode xnSettings = searchNodeInXml(xnMainSampleSettings, sectionName);
+                    XmlNode xnSettings = searchNodeInXml(xnApplicationSettings, sectionName);
                     if (xnSettings != null)
                     {
                         foreach (XmlNode node in xnSettings)
@@ -349,7 +347,7 @@ namespace ExportadorPlanContable
             }
         }
 
-        private void removeTaskCheckit()
+        private void removeTaskAlvilia()
         {
             using (TaskService ts = new TaskService())
             {
