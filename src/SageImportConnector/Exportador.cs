@@ -287,11 +287,11 @@ namespace ExportadorPlanContable
         private static short GetNumDigitosCampo( short codigoEmpresa, string sysIdTipoOrigen )
         {
             short longitud = 0;
-            string procedureName = "SELECT sysLongitud FROM lsysTiposEsp WHERE sysGrupo = @CodigoEmpresa AND sysIdTipoOrigen = @sysIdTipoOrigen;";
+            string selectSQL = "SELECT sysLongitud FROM lsysTiposEsp WHERE sysGrupo = @CodigoEmpresa AND sysIdTipoOrigen = @sysIdTipoOrigen;";
 
             using ( SqlConnection conn = new SqlConnection(connectionString) )
             {
-                using ( SqlCommand cmd = new SqlCommand(procedureName, conn))
+                using ( SqlCommand cmd = new SqlCommand(selectSQL, conn))
                 {
                     cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = codigoEmpresa;
                     cmd.Parameters.Add("@sysIdTipoOrigen", System.Data.SqlDbType.VarChar).Value = sysIdTipoOrigen;
@@ -342,13 +342,13 @@ namespace ExportadorPlanContable
                         companyDetails = GetCompanyDetails(connectionString, empresa.ToString(CultureInfo.InvariantCulture.NumberFormat));
                         List<string> referenciasClientesTraspaso = new List<string>();
 
-                        List<string> cuentasLibrelClietnes = GetCuentasYCodigosLibresParaClientes(companyDetails, clientes_agrupados_por_company.Count());
+                        List<string> cuentasLibresClientes = GetCuentasYCodigosLibresParaClientes(companyDetails, clientes_agrupados_por_company.Count());
                         foreach (Client cliente in clientes_agrupados_por_company)
                         {
                             ts.TraceEvent(TraceEventType.Information, 0, $"Procesando cliente ({cliente.ClienteProveedor}).");
 
-                            string cuenta_cliente_a_utilizar = cuentasLibrelClietnes.ElementAt(0);
-                            cuentasLibrelClietnes.RemoveAt(0);
+                            string cuenta_cliente_a_utilizar = cuentasLibresClientes.ElementAt(0);
+                            cuentasLibresClientes.RemoveAt(0);
 
                             cliente.CodigoClienteProveedor = cuenta_cliente_a_utilizar;
                             cliente.CodigoCuenta = cuenta_cliente_a_utilizar;
@@ -391,14 +391,14 @@ namespace ExportadorPlanContable
                         // Generamos un contador simulado que necesitamos para el asiento, y lo inicializamos a 0.
                         // Este contador se usa como si fuera el número de asiento. Pero es únicamente un contador dentro de TmpIME_MovConta,
                         // porque el número de Asiento final será asignado por Sage una vez importado en los ficheros finales.
-                        int m_contador_asiento_simulado = 0;
+                        int contador_asiento_simulado = 0;
 
                         foreach (Invoice factura in facturas_agrupadas_por_company)
                         {
                             ts.TraceEvent(TraceEventType.Information, 0, $"Procesando factura de importación ({factura.invoice_number}).");
                             referenciasFacturasTraspaso.Add(factura._id);
-                            GuardaFacturaEnTmpIMEs(factura, id_proceso_traspaso_facturas, m_contador_asiento_simulado, factura.invoice_number, companyDetails, num_digitos_cuentas);
-                            m_contador_asiento_simulado++;
+                            GuardaFacturaEnTmpIMEs(factura, id_proceso_traspaso_facturas, contador_asiento_simulado, factura.invoice_number, companyDetails, num_digitos_cuentas);
+                            contador_asiento_simulado++;
                         }
 
                         if (m_has_lcOEM)
@@ -551,10 +551,9 @@ namespace ExportadorPlanContable
         {
             AjustaCamposClienteParaInsercion(cliente);
 
-            string procedureName = string.Empty;
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                using (SqlCommand cmd = new SqlCommand(procedureName, conn))
+                using (SqlCommand cmd = new SqlCommand(string.Empty, conn))
                 {
                     cmd.Connection.Open();
                     cmd.CommandTimeout = 90;
@@ -627,7 +626,7 @@ namespace ExportadorPlanContable
         }
 
         private static void GuardaFacturaEnTmpIMEs(Invoice factura, Guid id_proceso_oem,
-                                                    int m_contador_asiento_simulado, int contador_factura, CompanyDetails company_details,
+                                                    int contador_asiento_simulado, int numero_factura, CompanyDetails company_details,
                                                     short num_digitos_cuentas )
         {
             ClientDetails cliente_details = GetClientDetails(connectionString, company_details.CodigoEmpresa, factura.invoice_to.vat_number);
@@ -648,7 +647,7 @@ namespace ExportadorPlanContable
             short periodo = periodo_factura.numeroPeriodo;
             short tipoAnalitica = 1;
             short CodigoEmpresa = company_details.CodigoEmpresa;
-            string facturaComentario = $"Ntra.Fra.Num.: {factura.invoice_set}{contador_factura}";
+            string facturaComentario = $"Ntra.Fra.Num.: {factura.invoice_set}{numero_factura}";
             if( facturaComentario.Length > 40 )
             {
                 facturaComentario = facturaComentario.Remove(40);
@@ -668,22 +667,20 @@ namespace ExportadorPlanContable
             }
 
             DateTime fecha_factura_original = DateTime.UtcNow;
-            string serie_factura_orginal = string.Empty;
+            string serie_factura_original = string.Empty;
             string numero_factura_original = string.Empty;
             Int16 ejercicio_factura_original = 0;
             if (es_rectificativa)
             {
                 fecha_factura_original = DateTime.ParseExact(factura.sage_data.original_billing_date, "yyyy-MM-ddT00:00:00.000Z", CultureInfo.InvariantCulture.DateTimeFormat).ToUniversalTime();
                 ejercicio_factura_original = GetPeriodoByFecha(connectionString, company_details.CodigoEmpresa, fecha_factura_original).ejercicio;
-                serie_factura_orginal = factura.sage_data.original_invoice_set;
+                serie_factura_original = factura.sage_data.original_invoice_set;
                 numero_factura_original = factura.sage_data.original_invoice_number;
             }
 
-            string procedureName = string.Empty;
-
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                using (SqlCommand cmd = new SqlCommand(procedureName, conn))
+                using (SqlCommand cmd = new SqlCommand(string.Empty, conn))
                 {
                     cmd.Connection.Open();
                     cmd.CommandTimeout = 90;
@@ -735,7 +732,7 @@ namespace ExportadorPlanContable
 
                     cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                     cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                    cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                    cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                     cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "H" : "D";
                     cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = cliente_details.CodigoCuenta;
                     cmd.Parameters.Add("@Contrapartida", System.Data.SqlDbType.VarChar).Value = "";
@@ -780,7 +777,7 @@ namespace ExportadorPlanContable
                     }
 
                     cmd.Parameters.Add("@Serie", System.Data.SqlDbType.VarChar).Value = factura.invoice_set;
-                    cmd.Parameters.Add("@Factura", System.Data.SqlDbType.Int).Value = contador_factura;
+                    cmd.Parameters.Add("@Factura", System.Data.SqlDbType.Int).Value = numero_factura;
                     cmd.Parameters.Add("@SuFacturaNo", System.Data.SqlDbType.VarChar).Value = suFacturaNo;
                     cmd.Parameters.Add("@FechaFactura", System.Data.SqlDbType.DateTime).Value = fecha_asiento;
                     cmd.Parameters.Add("@ImporteFactura", System.Data.SqlDbType.Decimal).Value = (es_rectificativa) ? importe_factura * -1 : importe_factura;
@@ -810,7 +807,7 @@ namespace ExportadorPlanContable
                     if (es_rectificativa)
                     {
                         cmd.Parameters.Add("@EjercicioFacturaOriginal", System.Data.SqlDbType.SmallInt).Value = ejercicio_factura_original;
-                        cmd.Parameters.Add("@SerieFacturaOriginal", System.Data.SqlDbType.VarChar).Value = serie_factura_orginal;
+                        cmd.Parameters.Add("@SerieFacturaOriginal", System.Data.SqlDbType.VarChar).Value = serie_factura_original;
                         cmd.Parameters.Add("@NumeroFacturaOriginal", System.Data.SqlDbType.Int).Value = numero_factura_original;
                         cmd.Parameters.Add("@FechaFacturaOriginal", System.Data.SqlDbType.DateTime).Value = fecha_factura_original;
                         cmd.Parameters.Add("@TipoRectificativa", System.Data.SqlDbType.SmallInt).Value = 1;
@@ -838,7 +835,7 @@ namespace ExportadorPlanContable
                     {
                         cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                         cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                         cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "H" : "D";
                         // POR
                         cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = AjustarDigitosCuenta(num_digitos_cuentas, factura.sage_data.IRPF_accounting);
@@ -864,7 +861,7 @@ namespace ExportadorPlanContable
                         {
                             cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                             cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                            cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                            cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                             cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "D" : "H";
                             cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = concepto.vat_account;
                             cmd.Parameters.Add("@Contrapartida", System.Data.SqlDbType.VarChar).Value = "";
@@ -887,7 +884,7 @@ namespace ExportadorPlanContable
                             {
                                 cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                                 cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                                cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                                cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                                 cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "D" : "H";
                                 cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = concepto.recargo_account;
                                 cmd.Parameters.Add("@Contrapartida", System.Data.SqlDbType.VarChar).Value = "";
@@ -916,7 +913,7 @@ namespace ExportadorPlanContable
                         }
                         cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                         cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                         cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "D" : "H";
                         cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = suplido.sage_data.accounting_code;
                         cmd.Parameters.Add("@Contrapartida", System.Data.SqlDbType.VarChar).Value = "";
@@ -946,7 +943,7 @@ namespace ExportadorPlanContable
                         }
                         cmd.Parameters.Add("@Ejercicio", System.Data.SqlDbType.SmallInt).Value = ejercicio;
                         cmd.Parameters.Add("@CodigoEmpresa", System.Data.SqlDbType.SmallInt).Value = CodigoEmpresa;
-                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = m_contador_asiento_simulado;
+                        cmd.Parameters.Add("@Asiento", System.Data.SqlDbType.Int).Value = contador_asiento_simulado;
                         cmd.Parameters.Add("@CargoAbono", System.Data.SqlDbType.VarChar).Value = (es_rectificativa) ? "D" : "H";
                         cmd.Parameters.Add("@CodigoCuenta", System.Data.SqlDbType.VarChar).Value = concepto.sage_data.accounting_code;
                         cmd.Parameters.Add("@Contrapartida", System.Data.SqlDbType.VarChar).Value = "";
@@ -1151,11 +1148,11 @@ namespace ExportadorPlanContable
             return cod_ret;
         }
 
-        private static CompanyDetails GetCompanyDetails(string connectionString, string m_cod_empresa)
+        private static CompanyDetails GetCompanyDetails(string connectionString, string cod_empresa)
         {
             CompanyDetails res = new CompanyDetails();
 
-            short codigo_empresa = Int16.Parse(m_cod_empresa, CultureInfo.InvariantCulture.NumberFormat);
+            short codigo_empresa = Int16.Parse(cod_empresa, CultureInfo.InvariantCulture.NumberFormat);
             string selectSQL = "SELECT CodigoEmpresa, CodigoTerritorio FROM Empresas WHERE FechaBaja IS NULL AND CodigoEmpresa = @CodigoEmpresa;";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -1186,7 +1183,7 @@ namespace ExportadorPlanContable
             return res;
         }
 
-        private static Periodo GetPeriodoByFecha(string connectionString, short m_cod_empresa, DateTime m_fecha_operacion)
+        private static Periodo GetPeriodoByFecha(string connectionString, short cod_empresa, DateTime fecha_operacion)
         {
             Periodo res = new Periodo();
 
@@ -1203,9 +1200,9 @@ namespace ExportadorPlanContable
                 {
                     using (SqlCommand cmd = new SqlCommand(selectSQL, conn))
                     {
-                        cmd.Parameters.Add("@p1", System.Data.SqlDbType.SmallInt).Value = m_cod_empresa;
-                        cmd.Parameters.Add("@p2", System.Data.SqlDbType.DateTime).Value = m_fecha_operacion;
-                        cmd.Parameters.Add("@p3", System.Data.SqlDbType.DateTime).Value = m_fecha_operacion;
+                        cmd.Parameters.Add("@p1", System.Data.SqlDbType.SmallInt).Value = cod_empresa;
+                        cmd.Parameters.Add("@p2", System.Data.SqlDbType.DateTime).Value = fecha_operacion;
+                        cmd.Parameters.Add("@p3", System.Data.SqlDbType.DateTime).Value = fecha_operacion;
                         cmd.Connection.Open();
                         using (SqlDataReader reader = cmd.ExecuteReader())
                         {
