@@ -990,21 +990,21 @@ namespace ExportadorPlanContable
         {
             ClientDetails res = new ClientDetails();
             string selectSQL =
-                        "SELECT " + '\n' +
-                        "                                                cc_pgc.CodigoEmpresa," + '\n' +
-                        "                                            	cc_pgc.CodigoCuenta, " + '\n' +
-                        "                                            	c.ClienteProveedor, " + '\n' +
-                        "                                            	cc_pgc.CodigoClienteProveedor, " + '\n' +
-                        "                                            	cc_pgc.CifDni," + '\n' +
-                        "                                                c.SiglaNacion," + '\n' +
-                        "                                                cc_pgc.CodigoTransaccion " + '\n' +
-                        "                                            FROM ClientesContaPGC AS cc_pgc" + '\n' +
-                        "										JOIN ClientesProveedores AS c ON c.SiglaNacion = cc_pgc.SiglaNacion AND c.CifDni = cc_pgc.CifDni" + '\n' +
-                        "                                            WHERE " + '\n' +
-                        "                                            	cc_pgc.CodigoEmpresa = @CodigoEmpresa" + '\n' +
-                        "                                            	AND cc_pgc.ClienteOproveedor = 'C'" + '\n' +
-                        "                                            	AND cc_pgc.TipoPlanCuenta = 2008" + '\n' +
-                        "                                            	AND cc_pgc.CifDni = @CifDni;";
+                        @"SELECT 
+                                                cc_pgc.CodigoEmpresa,
+                                            	cc_pgc.CodigoCuenta, 
+                                            	c.ClienteProveedor, 
+                                            	cc_pgc.CodigoClienteProveedor, 
+                                            	cc_pgc.CifDni,
+                                                c.SiglaNacion,
+                                                cc_pgc.CodigoTransaccion 
+                                            FROM ClientesContaPGC AS cc_pgc
+										JOIN ClientesProveedores AS c ON c.SiglaNacion = cc_pgc.SiglaNacion AND c.CifDni = cc_pgc.CifDni
+                                            WHERE 
+                                            	cc_pgc.CodigoEmpresa = @CodigoEmpresa
+                                            	AND cc_pgc.ClienteOproveedor = 'C'
+                                            	AND cc_pgc.TipoPlanCuenta = 2008
+                                            	AND cc_pgc.CifDni = @CifDni;";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 try
@@ -1042,19 +1042,19 @@ namespace ExportadorPlanContable
         {
             List<ClientDetails> res = new List<ClientDetails>();
             string selectSQL =
-                        "SELECT " + '\n' +
-                        "                                                cc_pgc.CodigoEmpresa," + '\n' +
-                        "                                            	cc_pgc.CodigoCuenta, " + '\n' +
-                        "                                            	c.ClienteProveedor, " + '\n' +
-                        "                                            	cc_pgc.CodigoClienteProveedor, " + '\n' +
-                        "                                            	cc_pgc.CifDni," + '\n' +
-                        "                                                c.SiglaNacion " + '\n' +
-                        "                                            FROM ClientesContaPGC AS cc_pgc" + '\n' +
-                        "										JOIN ClientesProveedores AS c ON c.SiglaNacion = cc_pgc.SiglaNacion AND c.CifDni = cc_pgc.CifDni" + '\n' +
-                        "                                            WHERE " + '\n' +
-                        "                                            	cc_pgc.CodigoEmpresa = @CodigoEmpresa" + '\n' +
-                        "                                            	AND cc_pgc.ClienteOproveedor = 'C'" + '\n' +
-                        "                                            	AND cc_pgc.TipoPlanCuenta = 2008;";
+                        @"SELECT 
+                                                cc_pgc.CodigoEmpresa,
+                                            	cc_pgc.CodigoCuenta, 
+                                            	c.ClienteProveedor, 
+                                            	cc_pgc.CodigoClienteProveedor, 
+                                            	cc_pgc.CifDni,
+                                                c.SiglaNacion 
+                                            FROM ClientesContaPGC AS cc_pgc
+										JOIN ClientesProveedores AS c ON c.SiglaNacion = cc_pgc.SiglaNacion AND c.CifDni = cc_pgc.CifDni
+                                            WHERE 
+                                            	cc_pgc.CodigoEmpresa = @CodigoEmpresa
+                                            	AND cc_pgc.ClienteOproveedor = 'C'
+                                            	AND cc_pgc.TipoPlanCuenta = 2008;";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 try
