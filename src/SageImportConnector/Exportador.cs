@@ -223,7 +223,7 @@ namespace ExportadorPlanContable
             for (int i = 0; i < numeroCuentasYCodigosAObtener; i++)
             {
                 bool encuentra_cuenta_valida = false;
-                while(!encuentra_cuenta_valida && contador_de_cuenta_candidata < (maximo_rango_cuenta_cli-minimo_rango_cuenta_cli))
+                while(!encuentra_cuenta_valida && contador_de_cuenta_candidata <= (maximo_rango_cuenta_cli-minimo_rango_cuenta_cli))
                 {
                     string cuenta_candidata = (minimo_rango_cuenta_cli + contador_de_cuenta_candidata).ToString();
                     if (!todos_los_clientes.Any(cli_details => (cli_details.CodigoClienteProveedor == cuenta_candidata) || cli_details.CodigoCuenta == cuenta_candidata))

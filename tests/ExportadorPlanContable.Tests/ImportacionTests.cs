@@ -138,6 +138,23 @@ namespace ExportadorPlanContable.Tests
         }
 
         [Fact]
+        public void ClienteNuevoTomaLaUltimaCuentaLibreDelRango()
+        {
+            string api = @"{ ""clients"": [ { ""_id"": ""c-1"", ""CodigoEmpresa"": 1, ""ClienteProveedor"": ""Lucía Fernández Gómez"", ""CifDni"": ""12345678Z"",
+                ""Email1"": ""lucia@example.com"", " + Direccion + @" } ], ""invoices"": [] }";
+            // Cuentas de 4 dígitos: el rango de clientes es 4301-4309 y solo queda libre la última.
+            string propio = "UPDATE lsysTiposEsp SET sysLongitud = 4; INSERT INTO ClientesProveedores VALUES ('ES', 'A11111111', 'Cliente de prueba');"
+                + string.Concat(Enumerable.Range(4301, 8).Select(c => $"INSERT INTO ClientesContaPGC VALUES (1, 'C', 2008, '{c}', '{c}', 'A11111111', 'ES', 1);"));
+
+            using (var importacion = new Importacion(api, propio))
+            {
+                Assert.Contains("Hecho", importacion.Ejecuta());
+                Assert.Equal(new[] { "4309 4309" },
+                    importacion.Filas("SELECT CodigoClienteProveedor, CodigoCuenta FROM TmpIME_ClientesProveedores").Select(Texto));
+            }
+        }
+
+        [Fact]
         public void FacturaDeClienteDesconocidoDejaLasFacturasPendientes()
         {
             string api = @"{ ""clients"": [], ""invoices"": [ " +
