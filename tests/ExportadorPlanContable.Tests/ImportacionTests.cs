@@ -18,6 +18,9 @@ namespace ExportadorPlanContable.Tests
             ""Municipio"": ""Valencia"", ""ColaMunicipio"": """", ""CodigoProvincia"": ""46"", ""Provincia"": ""Valencia"", ""CodigoNacion"": 108,
             ""Nacion"": ""España"", ""Telefono"": ""963000000"", ""CodigoTransaccion"": 1, ""CodigoRetencion"": 0, ""TipoIva"": 1, ""CodigoTerritorio"": 1";
 
+        const string ClienteNuevo = @"{ ""_id"": ""c-1"", ""CodigoEmpresa"": 1, ""ClienteProveedor"": ""Lucía Fernández Gómez"", ""CifDni"": ""12345678Z"",
+            ""Email1"": ""lucia@example.com"", " + Direccion + @" }";
+
         static string Linea(string descripcion, decimal tax_base, decimal iva, string codigo, decimal recargo = 0)
         {
             return string.Format(CultureInfo.InvariantCulture,
@@ -140,8 +143,7 @@ namespace ExportadorPlanContable.Tests
         [Fact]
         public void ClienteNuevoTomaLaUltimaCuentaLibreDelRango()
         {
-            string api = @"{ ""clients"": [ { ""_id"": ""c-1"", ""CodigoEmpresa"": 1, ""ClienteProveedor"": ""Lucía Fernández Gómez"", ""CifDni"": ""12345678Z"",
-                ""Email1"": ""lucia@example.com"", " + Direccion + @" } ], ""invoices"": [] }";
+            string api = @"{ ""clients"": [ " + ClienteNuevo + @" ], ""invoices"": [] }";
             // Cuentas de 4 dígitos: el rango de clientes es 4301-4309 y solo queda libre la última.
             string propio = "UPDATE lsysTiposEsp SET sysLongitud = 4; INSERT INTO ClientesProveedores VALUES ('ES', 'A11111111', 'Cliente de prueba');"
                 + string.Concat(Enumerable.Range(4301, 8).Select(c => $"INSERT INTO ClientesContaPGC VALUES (1, 'C', 2008, '{c}', '{c}', 'A11111111', 'ES', 1);"));
@@ -178,8 +180,7 @@ namespace ExportadorPlanContable.Tests
         [Fact]
         public void ConClaveDeApiErroneaNoTraspasaNada()
         {
-            string api = @"{ ""clients"": [ { ""_id"": ""c-1"", ""CodigoEmpresa"": 1, ""ClienteProveedor"": ""Lucía Fernández Gómez"", ""CifDni"": ""12345678Z"",
-                ""Email1"": ""lucia@example.com"", " + Direccion + @" } ], ""invoices"": [ " +
+            string api = @"{ ""clients"": [ " + ClienteNuevo + @" ], ""invoices"": [ " +
                 Factura("f-1", 1, "B12345678", "03-15", 121m, 100m, Linea("Consultoría", 100, 21, "1")) + " ] }";
 
             using (var importacion = new Importacion(api))
